@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Installs (when missing) and starts MariaDB and PostgreSQL from Debian's packages on loopback,
-# with the login oidc/oidc and the databases oidc (example host) and oidc_test (tests).
+# with the login oidc/oidc (allowed to create databases) and the database oidc of the example host.
 set -euo pipefail
 
 missing=()
@@ -24,12 +24,10 @@ CREATE USER IF NOT EXISTS 'oidc'@'127.0.0.1' IDENTIFIED BY 'oidc';
 GRANT ALL PRIVILEGES ON *.* TO 'oidc'@'localhost';
 GRANT ALL PRIVILEGES ON *.* TO 'oidc'@'127.0.0.1';
 CREATE DATABASE IF NOT EXISTS oidc;
-CREATE DATABASE IF NOT EXISTS oidc_test;
 SQL
 
 cd /tmp
 su postgres -c "psql -q -v ON_ERROR_STOP=1" <<'SQL'
 SELECT 'CREATE ROLE oidc LOGIN CREATEDB PASSWORD ''oidc''' WHERE NOT EXISTS (SELECT FROM pg_roles WHERE rolname = 'oidc')\gexec
 SELECT 'CREATE DATABASE oidc OWNER oidc' WHERE NOT EXISTS (SELECT FROM pg_database WHERE datname = 'oidc')\gexec
-SELECT 'CREATE DATABASE oidc_test OWNER oidc' WHERE NOT EXISTS (SELECT FROM pg_database WHERE datname = 'oidc_test')\gexec
 SQL

@@ -53,6 +53,7 @@ internal class OidcRelyingPartyService : IOidcRelyingPartyService
         descriptor.Permissions.Add(OpenIddictConstants.Permissions.Endpoints.Authorization);
         descriptor.Permissions.Add(OpenIddictConstants.Permissions.Endpoints.Token);
         descriptor.Permissions.Add(OpenIddictConstants.Permissions.Endpoints.Revocation);
+        descriptor.Permissions.Add(OpenIddictConstants.Permissions.Endpoints.EndSession);
 
         // Grant types
         descriptor.Permissions.Add(OpenIddictConstants.Permissions.GrantTypes.AuthorizationCode);
