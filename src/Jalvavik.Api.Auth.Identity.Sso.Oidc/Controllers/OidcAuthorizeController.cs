@@ -54,10 +54,11 @@ public class OidcAuthorizeController(
             .ToDictionary(x => x.Key, x => (string)x.Value!);
         var form = Request.HasFormContentType ? await Request.ReadFormAsync() : FormCollection.Empty;
 
-        if (form.TryGetValue(PendingTokenField, out var pendingToken))
+        if (form.ContainsKey(ConsentField))
         {
-            var pending = pendingAuthorizations.Get(pendingToken.ToString());
-            pendingAuthorizations.Remove(pendingToken.ToString());
+            var pendingToken = form[PendingTokenField].ToString();
+            var pending = pendingAuthorizations.Get(pendingToken);
+            pendingAuthorizations.Remove(pendingToken);
 
             if (pending is null)
             {
