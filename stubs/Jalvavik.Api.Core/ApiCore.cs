@@ -24,7 +24,6 @@ namespace Jalvavik.Api.Core.Enums
     public enum ResponseErrorCode
     {
         Success,
-        BadRequest,
         Unauthorized,
         Forbidden,
         NotFound
@@ -73,7 +72,6 @@ namespace Jalvavik.Api.Core.Response.Factory
                 StatusCode = response.Code switch
                 {
                     ResponseErrorCode.Success => StatusCodes.Status200OK,
-                    ResponseErrorCode.BadRequest => StatusCodes.Status400BadRequest,
                     ResponseErrorCode.Unauthorized => StatusCodes.Status401Unauthorized,
                     ResponseErrorCode.Forbidden => StatusCodes.Status403Forbidden,
                     _ => StatusCodes.Status404NotFound
