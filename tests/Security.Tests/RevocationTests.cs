@@ -5,7 +5,9 @@ using System.Threading.Channels;
 using Dapper;
 using Jalvavik.Api.Auth.Identity.Sso.Oidc.Services;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using Microsoft.IdentityModel.Tokens;
+using OpenIddict.Server;
 
 namespace Security.Tests;
 
@@ -146,5 +148,7 @@ public class SigningKeyTests(MariaDbHost host) : IClassFixture<MariaDbHost>
         var servable = (await keys.GetServableCredentialsAsync()).Select(x => x.Signing.Key.KeyId).ToList();
         Assert.Contains(oldKid, servable);
         Assert.Contains(newKid, servable);
+        var server = host.Services.GetRequiredService<IOptionsFactory<OpenIddictServerOptions>>().Create(Options.DefaultName);
+        Assert.Equal(newKid, server.SigningCredentials[0].Key.KeyId);
     }
 }

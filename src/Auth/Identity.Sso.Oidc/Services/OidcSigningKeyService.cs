@@ -33,7 +33,7 @@ internal class OidcSigningKeyService : IOidcSigningKeyService
             servable.Add(active);
 
         return servable
-            .OrderBy(x => x.IsActive) // Non-active keys first.
+            .OrderByDescending(x => x.IsActive) // The active key first: OpenIddict signs with the first signing credential.
             .Select(x => BuildCredentials(x.Kid, x.PrivateKeyPem))
             .ToList();
     }
