@@ -7,6 +7,7 @@ using System.Text.Json.Nodes;
 using Dapper;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using MySqlConnector;
 using Npgsql;
@@ -47,8 +48,11 @@ public class OidcTestHost : WebApplicationFactory<Program>
 
     public DbConnection OpenDatabase() => Open(ConnectionString(Database));
 
+    /// <summary>Logs the host's problems, and lets the relying parties' origin call it from a browser.</summary>
     protected override void ConfigureWebHost(IWebHostBuilder builder)
-        => builder.ConfigureLogging(logging => logging.AddProvider(new ProblemLogger(Problems)));
+        => builder.ConfigureLogging(logging => logging.AddProvider(new ProblemLogger(Problems)))
+            .ConfigureServices(services => services.AddCors(cors => cors.AddDefaultPolicy(policy
+                => policy.WithOrigins("http://127.0.0.1:9000").AllowAnyHeader().AllowAnyMethod())));
 
     private string ConnectionString(string? database) => Driver == "MySql"
         ? $"Server=127.0.0.1;User ID=oidc;Password=oidc;Database={database}"

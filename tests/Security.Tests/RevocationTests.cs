@@ -14,12 +14,13 @@ namespace Security.Tests;
 public class RevocationTests(MariaDbHost host) : IClassFixture<MariaDbHost>
 {
     [Fact]
-    public async Task RevokeAccountAccessRevokesTheProjectsTokensAndDeliversASignedLogoutToken()
+    public async Task RevokeAccountAccessRevokesTheAccountsTokensInTheProjectAndDeliversASignedLogoutToken()
     {
         using var relyingParty = new BackChannelListener();
         await host.CreateRelyingPartyAsync("acme", OidcTestHost.RelyingParty("revoke-acme", backChannelLogoutUri: relyingParty.Uri));
         await host.CreateRelyingPartyAsync("globex", OidcTestHost.RelyingParty("revoke-globex"));
         var alice = await host.SignInAsync("revoke-acme", "alice", "alice-password");
+        var bob = await host.SignInAsync("revoke-acme", "bob", "bob-password");
         var carol = await host.SignInAsync("revoke-globex", "carol", "carol-password");
 
         using var response = await host.AdminAsync(HttpMethod.Post, "/account/acme/oidc/admin/accounts/acc-alice/revoke-access", "acme-admin-token");
@@ -27,9 +28,10 @@ public class RevocationTests(MariaDbHost host) : IClassFixture<MariaDbHost>
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await host.RefreshAsync("revoke-acme", alice)).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await host.RefreshAsync("revoke-globex", carol)).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await host.RefreshAsync("revoke-acme", bob)).StatusCode);
         using var database = host.OpenDatabase();
         Assert.Equal(0, await database.ExecuteScalarAsync<long>(@"SELECT COUNT(*) FROM OidcAuthorization a JOIN OidcApplication p ON p.Id = a.ApplicationId
-WHERE p.ClientId = 'revoke-acme' AND a.Status <> 'revoked'"));
+WHERE p.ClientId = 'revoke-acme' AND a.Subject = 'acc-alice' AND a.Status <> 'revoked'"));
 
         var logoutToken = await ValidateAsync(await relyingParty.NextLogoutTokenAsync(), "revoke-acme");
         Assert.Equal("acc-alice", logoutToken.Subject);

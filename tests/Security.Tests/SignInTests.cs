@@ -187,12 +187,16 @@ public class SignInTests(SignInHost host) : IClassFixture<SignInHost>
     }
 
     [Fact]
-    public async Task PreflightAnswers200OnEachEndpoint()
+    public async Task PreflightAnswers200WithTheHostsCorsPolicyOnEachEndpoint()
     {
         foreach (var endpoint in new[] { "authorize", "token", "userinfo", "revoke", "logout" })
         {
-            using var response = await host.Client.SendAsync(new HttpRequestMessage(HttpMethod.Options, $"/account/oidc/{endpoint}"));
+            var preflight = new HttpRequestMessage(HttpMethod.Options, $"/account/oidc/{endpoint}");
+            preflight.Headers.Add("Origin", "http://127.0.0.1:9000");
+            preflight.Headers.Add("Access-Control-Request-Method", "POST");
+            using var response = await host.Client.SendAsync(preflight);
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal("http://127.0.0.1:9000", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
         }
     }
 }

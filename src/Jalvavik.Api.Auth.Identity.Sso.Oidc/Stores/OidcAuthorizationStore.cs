@@ -180,7 +180,7 @@ VALUES (@Id, @ApplicationId, @CreationDate, @Properties, @Scopes, @Status, @Subj
     public async IAsyncEnumerable<OidcAuthorizationEntity> ListAsync(int? count, int? offset,
         [EnumeratorCancellation] CancellationToken cancellationToken)
     {
-        var authorizations = await GetAllAsync();
+        var authorizations = (await GetAllAsync()).OrderBy(authorization => authorization.Id, StringComparer.Ordinal) as IEnumerable<OidcAuthorizationEntity>;
 
         if (offset.HasValue)
         {

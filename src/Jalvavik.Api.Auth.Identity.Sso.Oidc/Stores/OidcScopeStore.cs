@@ -288,7 +288,7 @@ internal class OidcScopeStore([FromKeyedServices("ApiOidcUnitOfWork")] IUnitOfWo
     /// <returns>The scopes.</returns>
     public async IAsyncEnumerable<OidcScopeEntity> ListAsync(int? count, int? offset, [EnumeratorCancellation] CancellationToken cancellationToken)
     {
-        IEnumerable<OidcScopeEntity> enumerable = await GetAllAsync();
+        IEnumerable<OidcScopeEntity> enumerable = (await GetAllAsync()).OrderBy(scope => scope.Id, StringComparer.Ordinal);
         if (offset.HasValue)
         {
             enumerable = enumerable.Skip(offset.Value);

@@ -222,7 +222,7 @@ VALUES (@Id, @ApplicationId, @AuthorizationId, @CreationDate, @ExpirationDate, @
     public async IAsyncEnumerable<OidcTokenEntity> ListAsync(int? count, int? offset,
         [EnumeratorCancellation] CancellationToken cancellationToken)
     {
-        var tokens = await GetAllAsync() as IEnumerable<OidcTokenEntity>;
+        var tokens = (await GetAllAsync()).OrderBy(token => token.Id, StringComparer.Ordinal) as IEnumerable<OidcTokenEntity>;
 
         if (offset.HasValue)
         {

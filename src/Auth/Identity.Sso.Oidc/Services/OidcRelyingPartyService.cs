@@ -166,13 +166,13 @@ internal class OidcRelyingPartyService : IOidcRelyingPartyService
     }
 
     /// <summary>
-    /// Revokes all tokens and authorizations for a given application and
+    /// Revokes the account's tokens and authorizations for a given application and
     /// notifies the back-channel logout service when the client id is known.
     /// </summary>
     private async Task RevokeApplicationAccessAsync(string applicationId, OidcApplicationEntity application, string accountId)
     {
-        await _tokenManager.RevokeByApplicationIdAsync(applicationId);
-        await _authorizationManager.RevokeByApplicationIdAsync(applicationId);
+        await _tokenManager.RevokeAsync(accountId, applicationId, status: null, type: null);
+        await _authorizationManager.RevokeAsync(accountId, applicationId, status: null, type: null);
 
         var clientId = await _applicationManager.GetClientIdAsync(application);
         var uri = await OidcRelyingPartyBackChannelLogout.GetUriAsync(_applicationManager, application);

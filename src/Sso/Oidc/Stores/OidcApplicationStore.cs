@@ -201,7 +201,7 @@ VALUES (@Id, @ApplicationType, @ClientId, @ClientSecret, @ClientType, @ConsentTy
     public async IAsyncEnumerable<OidcApplicationEntity> ListAsync(int? count, int? offset, [EnumeratorCancellation] CancellationToken cancellationToken)
     {
         var all = await GetAllAsync();
-        IEnumerable<OidcApplicationEntity> results = all;
+        IEnumerable<OidcApplicationEntity> results = all.OrderBy(entity => entity.Id, StringComparer.Ordinal);
         if (offset.HasValue)
         {
             results = results.Skip(offset.Value);
