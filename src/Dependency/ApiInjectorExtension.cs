@@ -60,7 +60,7 @@ namespace Jalvavik.Api.Auth.Identity.Sso.Oidc.Dependency
             // stores) — deliberately separate from the main API database, just like the accounts IdP.
             services.AddUnitOfWorkSupport<IDbTransaction>(o =>
             {
-                o.Key = "ApiOidcUnitOfWork";
+                o.Key = OidcConsts.UnitOfWorkName;
                 apiConfig.ConfigureUnitOfWorkProvider(o);
             });
 
@@ -69,11 +69,11 @@ namespace Jalvavik.Api.Auth.Identity.Sso.Oidc.Dependency
             {
                 case UnitOfWorkDriverType.MySql:
                     services.AddKeyedTransient<IApiDataMigrator<IDbTransaction>, OidcMySqlDataMigrator>(
-                        "ApiOidcDbMigrator");
+                        OidcConsts.DbMigratorName);
                     break;
                 case UnitOfWorkDriverType.PostgreSql:
                     services.AddKeyedTransient<IApiDataMigrator<IDbTransaction>, OidcPostgreSqlDataMigrator>(
-                        "ApiOidcDbMigrator");
+                        OidcConsts.DbMigratorName);
                     break;
                 default:
                     throw new ApiFatalException($"Unexpected driver type {apiConfig.DriverType}");
@@ -87,12 +87,12 @@ namespace Jalvavik.Api.Auth.Identity.Sso.Oidc.Dependency
             // Short-lived pending-authorization cache (keyed by a pending token).
             services.AddApiMemoryCacheSupport<string, OidcPendingAuthorization>(o =>
             {
-                o.CacheName = "ApiOidcPendingAuthorize";
+                o.CacheName = OidcConsts.PendingAuthorizeCacheName;
                 o.DataExpirationSeconds = 300;
             });
 
             services.AddHttpClient(
-                "ApiOidcBackChannelLogout", client =>
+                OidcConsts.BackChannelLogoutHttpClientName, client =>
                 {
                     client.Timeout = TimeSpan.FromSeconds(10);
                 });
@@ -189,9 +189,9 @@ namespace Jalvavik.Api.Auth.Identity.Sso.Oidc.Dependency
             if (!skipMigrationCheck)
             {
                 var unitOfWork = scopedProvider.GetRequiredKeyedService<IUnitOfWork<IDbTransaction>>(
-                    "ApiOidcUnitOfWork");
+                    OidcConsts.UnitOfWorkName);
                 var dataMigrator = scopedProvider.GetRequiredKeyedService<IApiDataMigrator<IDbTransaction>>(
-                    "ApiOidcDbMigrator");
+                    OidcConsts.DbMigratorName);
                 var monitor = scopedProvider.GetRequiredService<IMonitoringService>();
 
                 try

@@ -1,4 +1,5 @@
 using Dapper.Transaction;
+using Jalvavik.Api.Auth.Identity.Sso.Oidc.Abstract;
 using Jalvavik.Api.Auth.Identity.Sso.Oidc.Entity;
 using Jalvavik.Api.Data;
 using System.Data;
@@ -7,7 +8,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Jalvavik.Api.Auth.Identity.Sso.Oidc.Repository
 {
     internal class OidcSigningKeyRepository(
-        [FromKeyedServices("ApiOidcUnitOfWork")] IUnitOfWork<IDbTransaction> unitOfWork
+        [FromKeyedServices(OidcConsts.UnitOfWorkName)] IUnitOfWork<IDbTransaction> unitOfWork
     ) : IOidcSigningKeyRepository
     {
         /// <summary>

@@ -42,7 +42,7 @@ internal class OidcBackChannelLogoutService : IOidcBackChannelLogoutService
         {
             var logoutToken = await BuildLogoutTokenAsync(clientId, subject);
 
-            var httpClient = _httpClientFactory.CreateClient("ApiOidcBackChannelLogout");
+            var httpClient = _httpClientFactory.CreateClient(OidcConsts.BackChannelLogoutHttpClientName);
             using var response = await httpClient.PostAsync(
                 backChannelLogoutUri,
                 new FormUrlEncodedContent(new Dictionary<string, string>

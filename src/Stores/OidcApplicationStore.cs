@@ -7,6 +7,7 @@ using Dapper.Transaction;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.IdentityModel.Tokens;
 using OpenIddict.Abstractions;
+using Jalvavik.Api.Auth.Identity.Sso.Oidc.Abstract;
 using Jalvavik.Api.Auth.Identity.Sso.Oidc.Entity;
 using Jalvavik.Api.Data;
 
@@ -17,7 +18,7 @@ internal class OidcApplicationStore : IOpenIddictApplicationStore<OidcApplicatio
     private readonly IUnitOfWork<IDbTransaction> _unitOfWork;
 
     public OidcApplicationStore(
-        [FromKeyedServices("ApiOidcUnitOfWork")] IUnitOfWork<IDbTransaction> unitOfWork)
+        [FromKeyedServices(OidcConsts.UnitOfWorkName)] IUnitOfWork<IDbTransaction> unitOfWork)
     {
         _unitOfWork = unitOfWork;
     }

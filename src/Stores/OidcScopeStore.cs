@@ -6,6 +6,7 @@ using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using OpenIddict.Abstractions;
 using Dapper.Transaction;
+using Jalvavik.Api.Auth.Identity.Sso.Oidc.Abstract;
 using Jalvavik.Api.Auth.Identity.Sso.Oidc.Entity;
 using Jalvavik.Api.Data;
 
@@ -14,7 +15,7 @@ namespace Jalvavik.Api.Auth.Identity.Sso.Oidc.Stores;
 /// <summary>
 /// Provides methods allowing to manage the persistence store for the scopes.
 /// </summary>
-internal class OidcScopeStore([FromKeyedServices("ApiOidcUnitOfWork")] IUnitOfWork<IDbTransaction> unitOfWork) : IOpenIddictScopeStore<OidcScopeEntity>
+internal class OidcScopeStore([FromKeyedServices(OidcConsts.UnitOfWorkName)] IUnitOfWork<IDbTransaction> unitOfWork) : IOpenIddictScopeStore<OidcScopeEntity>
 {
 
     private readonly IUnitOfWork<IDbTransaction> _unitOfWork = unitOfWork;

@@ -4,6 +4,7 @@ using System.Text.Json;
 using Dapper.Transaction;
 using Microsoft.Extensions.DependencyInjection;
 using OpenIddict.Abstractions;
+using Jalvavik.Api.Auth.Identity.Sso.Oidc.Abstract;
 using Jalvavik.Api.Auth.Identity.Sso.Oidc.Entity;
 using Jalvavik.Api.Data;
 using System.Data;
@@ -11,7 +12,7 @@ using System.Data;
 namespace Jalvavik.Api.Auth.Identity.Sso.Oidc.Stores;
 
 internal class OidcTokenStore(
-    [FromKeyedServices("ApiOidcUnitOfWork")] IUnitOfWork<IDbTransaction> unitOfWork)
+    [FromKeyedServices(OidcConsts.UnitOfWorkName)] IUnitOfWork<IDbTransaction> unitOfWork)
     : IOpenIddictTokenStore<OidcTokenEntity>
 {
     private readonly IUnitOfWork<IDbTransaction> _unitOfWork = unitOfWork;
