@@ -181,7 +181,7 @@ VALUES (@Id, @ApplicationId, @CreationDate, @Properties, @Scopes, @Status, @Subj
     public async IAsyncEnumerable<OidcAuthorizationEntity> ListAsync(int? count, int? offset,
         [EnumeratorCancellation] CancellationToken cancellationToken)
     {
-        var authorizations = (await GetAllAsync()).OrderBy(authorization => authorization.Id, StringComparer.Ordinal) as IEnumerable<OidcAuthorizationEntity>;
+        IEnumerable<OidcAuthorizationEntity> authorizations = (await GetAllAsync()).OrderBy(authorization => authorization.Id, StringComparer.Ordinal);
 
         if (offset.HasValue)
         {

@@ -110,8 +110,7 @@ internal class OidcScopeStore([FromKeyedServices(OidcConsts.UnitOfWorkName)] IUn
     public async IAsyncEnumerable<OidcScopeEntity> FindByNamesAsync(ImmutableArray<string> names, [EnumeratorCancellation] CancellationToken cancellationToken)
     {
         HashSet<string> set = [.. names];
-        IEnumerable<OidcScopeEntity> enumerable = await GetAllAsync();
-        foreach (OidcScopeEntity item in enumerable)
+        foreach (var item in await GetAllAsync())
         {
             if (item.Name != null && set.Contains(item.Name))
             {
@@ -128,8 +127,7 @@ internal class OidcScopeStore([FromKeyedServices(OidcConsts.UnitOfWorkName)] IUn
     /// <returns>All the entities associated with the specified resource.</returns>
     public async IAsyncEnumerable<OidcScopeEntity> FindByResourceAsync(string resource, [EnumeratorCancellation] CancellationToken cancellationToken)
     {
-        IEnumerable<OidcScopeEntity> enumerable = await GetAllAsync();
-        foreach (OidcScopeEntity item in enumerable)
+        foreach (var item in await GetAllAsync())
         {
             if (OidcStoreJsonHelpers.ReadArray(item.Resources).Contains(resource, StringComparer.Ordinal))
             {
@@ -289,18 +287,18 @@ internal class OidcScopeStore([FromKeyedServices(OidcConsts.UnitOfWorkName)] IUn
     /// <returns>The scopes.</returns>
     public async IAsyncEnumerable<OidcScopeEntity> ListAsync(int? count, int? offset, [EnumeratorCancellation] CancellationToken cancellationToken)
     {
-        IEnumerable<OidcScopeEntity> enumerable = (await GetAllAsync()).OrderBy(scope => scope.Id, StringComparer.Ordinal);
+        IEnumerable<OidcScopeEntity> scopes = (await GetAllAsync()).OrderBy(scope => scope.Id, StringComparer.Ordinal);
         if (offset.HasValue)
         {
-            enumerable = enumerable.Skip(offset.Value);
+            scopes = scopes.Skip(offset.Value);
         }
 
         if (count.HasValue)
         {
-            enumerable = enumerable.Take(count.Value);
+            scopes = scopes.Take(count.Value);
         }
 
-        foreach (OidcScopeEntity item in enumerable)
+        foreach (var item in scopes)
         {
             yield return item;
         }
@@ -317,8 +315,7 @@ internal class OidcScopeStore([FromKeyedServices(OidcConsts.UnitOfWorkName)] IUn
     /// <returns>The results returned when executing the specified query.</returns>
     public async IAsyncEnumerable<TResult> ListAsync<TState, TResult>(Func<IQueryable<OidcScopeEntity>, TState, IQueryable<TResult>> query, TState state, [EnumeratorCancellation] CancellationToken cancellationToken)
     {
-        IEnumerable<OidcScopeEntity> enumerable = await GetAllAsync();
-        foreach (TResult item in query(enumerable.AsQueryable(), state))
+        foreach (var item in query((await GetAllAsync()).AsQueryable(), state))
         {
             yield return item;
         }

@@ -19,7 +19,7 @@ internal static class OidcStoreAsyncHelpers
         CancellationToken cancellationToken)
     {
         var list = new List<T>();
-        await foreach (var item in System.Threading.Tasks.TaskAsyncEnumerableExtensions.WithCancellation(source, cancellationToken))
+        await foreach (var item in source.WithCancellation(cancellationToken))
         {
             list.Add(item);
         }

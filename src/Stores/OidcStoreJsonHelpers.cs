@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Collections.Immutable;
+using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -18,10 +19,10 @@ internal static class OidcStoreJsonHelpers
             return ImmutableArray<string>.Empty;
         }
 
-        var values = JsonSerializer.Deserialize<string[]>(json!);
+        var values = JsonSerializer.Deserialize<string[]>(json);
         return values is null
             ? ImmutableArray<string>.Empty
-            : ImmutableArray.ToImmutableArray(values);
+            : values.ToImmutableArray();
     }
 
     public static string? WriteArray(ImmutableArray<string> values)
@@ -36,10 +37,10 @@ internal static class OidcStoreJsonHelpers
             return ImmutableDictionary<string, JsonElement>.Empty;
         }
 
-        var values = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(json!);
+        var values = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(json);
         return values is null
             ? ImmutableDictionary<string, JsonElement>.Empty
-            : ImmutableDictionary.ToImmutableDictionary(values);
+            : values.ToImmutableDictionary();
     }
 
     public static string? WriteProperties(ImmutableDictionary<string, JsonElement> properties)
@@ -47,22 +48,22 @@ internal static class OidcStoreJsonHelpers
         return properties.IsEmpty ? null : JsonSerializer.Serialize(properties);
     }
 
-    public static ImmutableDictionary<System.Globalization.CultureInfo, string> ReadCultureDictionary(string? json)
+    public static ImmutableDictionary<CultureInfo, string> ReadCultureDictionary(string? json)
     {
         if (string.IsNullOrEmpty(json))
         {
-            return ImmutableDictionary<System.Globalization.CultureInfo, string>.Empty;
+            return ImmutableDictionary<CultureInfo, string>.Empty;
         }
 
-        var values = JsonSerializer.Deserialize<Dictionary<string, string>>(json!);
+        var values = JsonSerializer.Deserialize<Dictionary<string, string>>(json);
         return values is null
-            ? ImmutableDictionary<System.Globalization.CultureInfo, string>.Empty
-            : ImmutableDictionary.ToImmutableDictionary(values,
-                x => System.Globalization.CultureInfo.GetCultureInfo(x.Key),
+            ? ImmutableDictionary<CultureInfo, string>.Empty
+            : values.ToImmutableDictionary(
+                x => CultureInfo.GetCultureInfo(x.Key),
                 x => x.Value);
     }
 
-    public static string? WriteCultureDictionary(ImmutableDictionary<System.Globalization.CultureInfo, string> values)
+    public static string? WriteCultureDictionary(ImmutableDictionary<CultureInfo, string> values)
     {
         return values.IsEmpty
             ? null
@@ -76,10 +77,10 @@ internal static class OidcStoreJsonHelpers
             return ImmutableDictionary<string, string>.Empty;
         }
 
-        var values = JsonSerializer.Deserialize<Dictionary<string, string>>(json!);
+        var values = JsonSerializer.Deserialize<Dictionary<string, string>>(json);
         return values is null
             ? ImmutableDictionary<string, string>.Empty
-            : ImmutableDictionary.ToImmutableDictionary(values);
+            : values.ToImmutableDictionary();
     }
 
     public static string? WriteStringDictionary(ImmutableDictionary<string, string> values)

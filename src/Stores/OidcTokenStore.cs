@@ -24,7 +24,7 @@ internal class OidcTokenStore(
         }));
 
     public async ValueTask<long> CountAsync<TResult>(Func<IQueryable<OidcTokenEntity>, IQueryable<TResult>> query, CancellationToken cancellationToken)
-        => (query((await GetAllAsync())!.AsQueryable())).LongCount();
+        => query((await GetAllAsync()).AsQueryable()).LongCount();
 
     public async ValueTask CreateAsync(OidcTokenEntity token, CancellationToken cancellationToken)
     {
@@ -133,7 +133,7 @@ VALUES (@Id, @ApplicationId, @AuthorizationId, @CreationDate, @ExpirationDate, @
 
     public async ValueTask<TResult?> GetAsync<TState, TResult>(Func<IQueryable<OidcTokenEntity>, TState, IQueryable<TResult>> query,
         TState state, CancellationToken cancellationToken)
-        => (query((await GetAllAsync())!.AsQueryable(), state)).FirstOrDefault();
+        => query((await GetAllAsync()).AsQueryable(), state).FirstOrDefault();
 
     public ValueTask<string?> GetAuthorizationIdAsync(OidcTokenEntity token, CancellationToken cancellationToken)
     {
@@ -223,19 +223,19 @@ VALUES (@Id, @ApplicationId, @AuthorizationId, @CreationDate, @ExpirationDate, @
     public async IAsyncEnumerable<OidcTokenEntity> ListAsync(int? count, int? offset,
         [EnumeratorCancellation] CancellationToken cancellationToken)
     {
-        var tokens = (await GetAllAsync()).OrderBy(token => token.Id, StringComparer.Ordinal) as IEnumerable<OidcTokenEntity>;
+        IEnumerable<OidcTokenEntity> tokens = (await GetAllAsync()).OrderBy(token => token.Id, StringComparer.Ordinal);
 
         if (offset.HasValue)
         {
-            tokens = tokens!.Skip(offset.Value);
+            tokens = tokens.Skip(offset.Value);
         }
 
         if (count.HasValue)
         {
-            tokens = tokens!.Take(count.Value);
+            tokens = tokens.Take(count.Value);
         }
 
-        foreach (var token in tokens!)
+        foreach (var token in tokens)
         {
             yield return token;
         }
@@ -244,9 +244,7 @@ VALUES (@Id, @ApplicationId, @AuthorizationId, @CreationDate, @ExpirationDate, @
     public async IAsyncEnumerable<TResult> ListAsync<TState, TResult>(Func<IQueryable<OidcTokenEntity>, TState, IQueryable<TResult>> query,
         TState state, [EnumeratorCancellation] CancellationToken cancellationToken)
     {
-        var set = await GetAllAsync() as IEnumerable<OidcTokenEntity>;
-
-        foreach (var element in query(set!.AsQueryable(), state))
+        foreach (var element in query((await GetAllAsync()).AsQueryable(), state))
         {
             yield return element;
         }
@@ -293,7 +291,7 @@ WHERE CreationDate < @threshold
         return await transaction.ExecuteAsync(@"
 UPDATE OidcToken SET Status = @revoked, UpdatedAt = @now
 WHERE Subject = @subject AND (Status IS NULL OR Status <> @revoked)",
-        new { subject, revoked = "revoked", now = DateTime.UtcNow });
+        new { subject, revoked = OpenIddictConstants.Statuses.Revoked, now = DateTime.UtcNow });
     });
 
     public ValueTask SetApplicationIdAsync(OidcTokenEntity token, string? identifier, CancellationToken cancellationToken)
